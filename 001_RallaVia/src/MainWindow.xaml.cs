@@ -186,6 +186,8 @@ namespace RallaVia
             //notifyIcon 設定                          
             ni.Icon = new System.Drawing.Icon(iconStream);
             ni.Text = Properties.Resources.IDC_TRAYICON_NAME;
+            trayMenu.MenuItems.Add(Properties.Resources.IDC_APPLICATION_TITLE, RestoreMenuItem_Click);
+            trayMenu.MenuItems.Add(Properties.Resources.IDC_CLOSE, CloseMenuItem_Click);
             ni.ContextMenu = trayMenu;
             // A single click and a double click both restore the window.
             ni.Click += new EventHandler(Ni_Click);

@@ -1,0 +1,54 @@
+using Newtonsoft.Json;
+using System.IO;
+using Xunit;
+
+namespace RallaVia.Tests
+{
+    public class UserModelTests
+    {
+        [Fact]
+        public void SavedSettingsLoadBackAndHideThePasswords()
+        {
+            UserModel model = new UserModel
+            {
+                MemorySizeMB = "8192",
+                JREHome = TomcatLayout.StubJre,
+                HttpPort = "8081",
+                Password = "pg-secret-1",
+                ServerType = ServerType.MSSQL,
+                SqlPassword = "sql-secret-2",
+                JreSetting = true,
+                HttpSetting = true,
+                DatabaseSetting = true,
+                ShowWizard = false,
+            };
+
+            UserModel.SaveToGlobal(model);
+
+            string file = File.ReadAllText(Globals.settingFilePath);
+            Assert.DoesNotContain("secret", file);
+            Assert.Equal(JsonConvert.SerializeObject(model), JsonConvert.SerializeObject(UserModel.LoadFromGolbal()));
+        }
+
+        [Fact]
+        public void SettingsThatDoNotDecodeGiveTheDefaults()
+        {
+            UserModel.SaveToGlobal(new UserModel { HttpPort = "1" });
+            File.WriteAllText(Globals.settingFilePath, "not an encoded setting");
+
+            Assert.Equal(JsonConvert.SerializeObject(new UserModel()), JsonConvert.SerializeObject(UserModel.LoadFromGolbal()));
+        }
+
+        [Fact]
+        public void MemoryBelow4096ClearsTheJreSetting()
+        {
+            UserModel.SaveToGlobal(new UserModel { MemorySizeMB = "2048", JreSetting = true, HttpSetting = true });
+
+            UserModel loaded = UserModel.LoadFromGolbal();
+
+            Assert.False(loaded.JreSetting);
+            Assert.True(loaded.HttpSetting);
+            Assert.NotEqual("2048", loaded.MemorySizeMB);
+        }
+    }
+}
