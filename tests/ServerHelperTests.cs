@@ -39,7 +39,7 @@ namespace RallaVia.Tests
         }
 
         [Fact]
-        public void UninstallLeavesTheTemplateAlone()
+        public void UninstallHandlesTheEnvironmentAndWritesNothing()
         {
             using (TomcatLayout layout = new TomcatLayout())
             {

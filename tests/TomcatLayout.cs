@@ -23,6 +23,8 @@ namespace RallaVia.Tests
         public TomcatLayout()
         {
             Copy(Path.Combine(RepoRoot, "stubs", "TomcatServer"), Path.Combine(Root, "TomcatServer"));
+            // A service.bat that the README's ServerHelper command left is generated, not part of the stand-in.
+            File.Delete(Tomcat("bin/service.bat"));
             WorkDir = Directory.CreateDirectory(Path.Combine(Root, "ControlPanel", "bin")).FullName;
             Environment.CurrentDirectory = WorkDir;
         }

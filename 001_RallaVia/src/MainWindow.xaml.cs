@@ -2157,7 +2157,7 @@ namespace RallaVia
                 }
                 string file = newFolder + "\\wctsetting.json";
                 
-                var now= DateTime.UtcNow.ToString("yyyy-MM-ddThh:mm:ss.fff+08:00");
+                var now= DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz");
                 
 
                 var data = "{\"creationTime\":\"" + now + "\"}"; 

@@ -13,7 +13,7 @@ namespace RallaVia
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private const string SettingKey = "RallaVia-ControlPanel-Setting-Key";
+        private const string SettingKey = "RallaVia.ControlPanel.Setting";
 
         public static string EncodeTo(object obj)
         {
