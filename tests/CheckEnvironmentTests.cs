@@ -26,7 +26,7 @@ namespace RallaVia.Tests
         }
 
         [Fact]
-        public void SearchServerIsStartedWhenItAnswers()
+        public async Task SearchServerIsStartedWhenItAnswers()
         {
             string sessionKey = "";
             Assert.False(InstallElasticSearch.CheckSearchServerIsStart(ref sessionKey));
@@ -47,7 +47,7 @@ namespace RallaVia.Tests
 
                 Assert.True(InstallElasticSearch.CheckSearchServerIsStart(ref sessionKey));
                 Assert.Equal("Zq3Xk1", sessionKey);
-                serve.Wait();
+                await serve;
             }
             finally
             {

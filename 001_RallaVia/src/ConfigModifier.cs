@@ -255,7 +255,7 @@ namespace RallaVia
                     progress(ProgressCode.CreateTable);
                     Execute(conn, "CREATE TABLE " + table + " (Id BIGINT, Field VARCHAR(64))");
                     progress(ProgressCode.Inserting);
-                    Execute(conn, "INSERT INTO " + table + " (Id, Field) VALUES (@id, @field)", 1L, Globals.serviceName);
+                    Execute(conn, "INSERT INTO " + table + " (Id, Field) VALUES (@id, @field)", ("@id", 1L), ("@field", Globals.serviceName));
                     progress(ProgressCode.Clearing);
                     Execute(conn, "DROP TABLE " + table);
                 }
@@ -269,17 +269,16 @@ namespace RallaVia
             return RetCode.Success;
         }
 
-        private static void Execute(DbConnection conn, string sql, params object[] values)
+        private static void Execute(DbConnection conn, string sql, params (string Name, object Value)[] parameters)
         {
             using (DbCommand cmd = conn.CreateCommand())
             {
                 cmd.CommandText = sql;
-                string[] names = { "@id", "@field" };
-                for (int i = 0; i < values.Length; i++)
+                foreach ((string name, object value) in parameters)
                 {
                     DbParameter parameter = cmd.CreateParameter();
-                    parameter.ParameterName = names[i];
-                    parameter.Value = values[i];
+                    parameter.ParameterName = name;
+                    parameter.Value = value;
                     cmd.Parameters.Add(parameter);
                 }
                 cmd.ExecuteNonQuery();

@@ -39,9 +39,8 @@ namespace RallaVia
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                 {
-                    JObject info = JObject.Parse(reader.ReadToEnd());
-                    JToken clusterId = info["cluster_uuid"];
-                    if (response.StatusCode != HttpStatusCode.OK || clusterId == null)
+                    JToken clusterId = JObject.Parse(reader.ReadToEnd())["cluster_uuid"];
+                    if (clusterId == null)
                         return false;
                     sessionKey = clusterId.ToString();
                     return true;
@@ -55,7 +54,7 @@ namespace RallaVia
         }
 
         /// <summary>
-        /// Sets JAVA_HOME for this process, so that the service script started from it finds Java.
+        /// Sets JAVA_HOME for this process, so that the service scripts started from it find Java.
         /// </summary>
         public static bool SetJavaHome(string jreHome)
         {
@@ -76,10 +75,10 @@ namespace RallaVia
         /// </summary>
         public static bool RunSearchEngineBatInstall(string jreHome)
         {
-            return RunSearchEngineBat(INSTALL, jreHome);
+            return SetJavaHome(jreHome) && RunSearchEngineBat(INSTALL);
         }
 
-        public static bool RunSearchEngineBat(string verb, string jreHome = null)
+        public static bool RunSearchEngineBat(string verb)
         {
             try
             {
@@ -90,8 +89,6 @@ namespace RallaVia
                 p.StartInfo.WorkingDirectory = Globals.searchEnginePath + "bin";
                 p.StartInfo.FileName = Globals.searchEnginePath + "bin\\elasticsearch-service.bat";
                 p.StartInfo.Arguments = " " + verb;
-                if (jreHome != null)
-                    p.StartInfo.EnvironmentVariables["JAVA_HOME"] = jreHome;
                 p.Start();
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
