@@ -107,7 +107,7 @@ namespace RallaVia.Tests
         {
             using (TomcatLayout layout = new TomcatLayout())
             {
-                UserModel model = new UserModel { ServerType = ServerType.MSSQL, SqlServerName = "db", SqlServerPort = "1500", SqlInstanceName = "SQLEXPRESS", DatabaseName = "wct", SqlUsername = "sa", SqlPassword = "pw" };
+                UserModel model = new UserModel { ServerType = ServerType.MSSQL, SqlServerName = "db", SqlServerPort = "1500", SqlInstanceName = "SQLEXPRESS", DatabaseName = "sample", SqlUsername = "sa", SqlPassword = "pw" };
                 string[] urls = new[] { ConnectionType.Port, ConnectionType.Instance, ConnectionType.Default }.Select(type =>
                 {
                     model.ConnectionType = type;
@@ -115,7 +115,7 @@ namespace RallaVia.Tests
                     return (string)Assert.Single(Resources(layout)).Attribute("url");
                 }).ToArray();
 
-                Assert.Equal(new[] { "jdbc:sqlserver://db:1500;databaseName=wct", "jdbc:sqlserver://db\\SQLEXPRESS;databaseName=wct", "jdbc:sqlserver://db;databaseName=wct" }, urls);
+                Assert.Equal(new[] { "jdbc:sqlserver://db:1500;databaseName=sample", "jdbc:sqlserver://db\\SQLEXPRESS;databaseName=sample", "jdbc:sqlserver://db;databaseName=sample" }, urls);
             }
         }
 
