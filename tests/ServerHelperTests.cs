@@ -39,6 +39,20 @@ namespace RallaVia.Tests
         }
 
         [Fact]
+        public void InstallThatCannotWriteServiceBatStillRestoresTheEnvironment()
+        {
+            using (TomcatLayout layout = new TomcatLayout())
+            {
+                Directory.CreateDirectory(layout.Tomcat("bin/service.bat"));
+
+                string output = Run(layout, "install MEMORY=4096");
+
+                Assert.Contains("service.bat", output);
+                Assert.Contains("Restore Environment variable...done", output);
+            }
+        }
+
+        [Fact]
         public void UninstallHandlesTheEnvironmentAndWritesNothing()
         {
             using (TomcatLayout layout = new TomcatLayout())

@@ -31,6 +31,20 @@ namespace RallaVia.Tests
         }
 
         [Fact]
+        public void SaveToALockedFileReportsFailure()
+        {
+            UserModel.SaveToGlobal(new UserModel { HttpPort = "1" });
+
+            using (new FileStream(Globals.settingFilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.False(UserModel.SaveToGlobal(new UserModel { HttpPort = "2" }));
+            }
+
+            Assert.True(UserModel.SaveToGlobal(new UserModel { HttpPort = "2" }));
+            Assert.Equal("2", UserModel.LoadFromGolbal().HttpPort);
+        }
+
+        [Fact]
         public void SettingsThatDoNotDecodeGiveTheDefaults()
         {
             UserModel.SaveToGlobal(new UserModel { HttpPort = "1" });

@@ -1447,6 +1447,7 @@ namespace RallaVia
                             _model.SqlServerPort = sqlServerPort;
                         }
                         _model.SqlServerName = sqlServerName;
+                        _model.DatabaseName = sqlDatabaseTableNameTextBox.Text;
                         _model.SqlUsername = sqlUsername;
                         _model.SqlPassword = sqlPassword;
                         _model.SqlInstanceName = sqlServerInstanceName;
@@ -1643,9 +1644,9 @@ namespace RallaVia
         private void databaseTestButton_Click(object sender, RoutedEventArgs e)
         {
             UserModel tempModel = new UserModel();
-            // tempModel refers to the same object as _model, so the values set below change _model
-            // and are saved with it.
-            tempModel = _model;
+            // tempModel is a copy of _model, so the values set below are tested without changing
+            // or saving the applied settings.
+            tempModel = UserModel.DecodeFrom(_model.EncodeTo());
             VDBVerifyConnection vDBVerifyConnection = new VDBVerifyConnection();
 
             string serverName = databaseServerNameTextBox.Text;
@@ -1683,7 +1684,7 @@ namespace RallaVia
                     tempModel.ServerType = serverType;
 
                     UserModel.WriteLog("Save _mode serverPortSetButton_Click mssql");
-                    UserModel.SaveToGlobal(tempModel);
+                    UserModel.SaveToGlobal(_model);
                     vDBVerifyConnection.DoWork(tempModel);
                     vDBVerifyConnection.ShowDialog();
                 }
@@ -1703,7 +1704,7 @@ namespace RallaVia
                     tempModel.ServerType = serverType;
 
                     UserModel.WriteLog("Save _mode serverPortSetButton_Click postgres");
-                    UserModel.SaveToGlobal(tempModel);
+                    UserModel.SaveToGlobal(_model);
                     vDBVerifyConnection.DoWork(tempModel);
                     vDBVerifyConnection.ShowDialog();
                 }
@@ -2080,7 +2081,7 @@ namespace RallaVia
                 Process p = new Process();
                 p.StartInfo.UseShellExecute = false;  //是否使用shell執行程式
                 p.StartInfo.RedirectStandardOutput = true; //是否輸出
-                p.StartInfo.RedirectStandardError = true;
+                p.StartInfo.RedirectStandardError = false;
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
                 p.StartInfo.FileName = "ServerHelper.exe";
@@ -2119,7 +2120,7 @@ namespace RallaVia
                 Process p = new Process();
                 p.StartInfo.UseShellExecute = false;  //是否使用shell執行程式
                 p.StartInfo.RedirectStandardOutput = true; //是否輸出
-                p.StartInfo.RedirectStandardError = true;
+                p.StartInfo.RedirectStandardError = false;
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
 

@@ -351,9 +351,10 @@ namespace RallaVia
         private static object m_sLockSettingSavingFlag = new object();
         /// <summary>
         /// Writes the encoded model to the shared file, replacing its contents and adding a
-        /// trailing newline. The lock serializes saves within this process only.
+        /// trailing newline. The lock serializes saves within this process only. Returns false
+        /// when the file cannot be written.
         /// </summary>
-        public static void SaveToGlobal(UserModel model)
+        public static bool SaveToGlobal(UserModel model)
         {
             if (model == null)
             {
@@ -381,23 +382,25 @@ namespace RallaVia
                 try
                 {
 
-                    System.IO.StreamWriter stream = new System.IO.StreamWriter(mysettingfilepath);
-                    stream.WriteLine(json);
-                    stream.Flush();
-                    stream.Close();
+                    using (System.IO.StreamWriter stream = new System.IO.StreamWriter(mysettingfilepath))
+                    {
+                        stream.WriteLine(json);
+                        stream.Flush();
+                        stream.Close();
+                    }
 
 
                 }
                 catch (Exception ex)
                 {
 
-                    // Write failures are swallowed, so the caller gets no signal that the save did
-                    // not happen.
+                    // A write failure is reported to the caller through the result.
                     ex.Message.ToString();                  
-
+                    return false;
                 }
 
             }
+            return true;
         }
     }
 }

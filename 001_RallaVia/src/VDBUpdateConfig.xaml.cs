@@ -123,7 +123,8 @@ namespace RallaVia
                         // setup.
                         model.DatabaseSetting = true;
                         UserModel.WriteLog($"Save _mode DoWork");
-                        UserModel.SaveToGlobal(model);
+                        done = UserModel.SaveToGlobal(model);
+                        if (!done) ErrorHandle(RetCode.Error_Failed_Update_Config);
                     }
 
                     

@@ -102,18 +102,20 @@ namespace RallaVia
                     // Only an exception from Start or WaitForExit counts as failure of this step.
                     try
                     {
-                        Process p = new Process();
-                        p.StartInfo.UseShellExecute = false;
-                        p.StartInfo.RedirectStandardOutput = true;
-                        p.StartInfo.CreateNoWindow = true;
-                        // tomcatPath must end with a separator, since "bin\\" is appended
-                        // directly.
-                        p.StartInfo.FileName = Globals.tomcatPath + "bin\\Tomcat9.exe";
-                        // //US// updates the stored settings of the named service, here pointing
-                        // it at the chosen jvm.dll.
-                        p.StartInfo.Arguments = $" //US//{Globals.serviceName} --Jvm=\"{jvmPath}\"";
-                        p.Start();
-                        p.WaitForExit();
+                        using (Process p = new Process())
+                        {
+                            p.StartInfo.UseShellExecute = false;
+                            p.StartInfo.RedirectStandardOutput = true;
+                            p.StartInfo.CreateNoWindow = true;
+                            // tomcatPath must end with a separator, since "bin\\" is appended
+                            // directly.
+                            p.StartInfo.FileName = Globals.tomcatPath + "bin\\Tomcat9.exe";
+                            // //US// updates the stored settings of the named service, here pointing
+                            // it at the chosen jvm.dll.
+                            p.StartInfo.Arguments = $" //US//{Globals.serviceName} --Jvm=\"{jvmPath}\"";
+                            p.Start();
+                            p.WaitForExit();
+                        }
                     }
                     catch (Exception)
                     {
@@ -129,16 +131,18 @@ namespace RallaVia
 
                         try
                         {
-                            Process p = new Process();
-                            p.StartInfo.UseShellExecute = false;
-                            p.StartInfo.RedirectStandardOutput = true;
-                            p.StartInfo.CreateNoWindow = true;
-                            p.StartInfo.FileName = Globals.tomcatPath + "bin\\Tomcat9.exe";
-                            // Initial and maximum heap get the same value, so 1024 gives a fixed
-                            // 1024 MB heap.
-                            p.StartInfo.Arguments = $" //US//{Globals.serviceName} --JvmMs={model.MemorySizeMB} --JvmMx={model.MemorySizeMB}";
-                            p.Start();
-                            p.WaitForExit();
+                            using (Process p = new Process())
+                            {
+                                p.StartInfo.UseShellExecute = false;
+                                p.StartInfo.RedirectStandardOutput = true;
+                                p.StartInfo.CreateNoWindow = true;
+                                p.StartInfo.FileName = Globals.tomcatPath + "bin\\Tomcat9.exe";
+                                // Initial and maximum heap get the same value, so 1024 gives a fixed
+                                // 1024 MB heap.
+                                p.StartInfo.Arguments = $" //US//{Globals.serviceName} --JvmMs={model.MemorySizeMB} --JvmMx={model.MemorySizeMB}";
+                                p.Start();
+                                p.WaitForExit();
+                            }
                         }
                         catch (Exception)
                         {
@@ -167,7 +171,8 @@ namespace RallaVia
                     // configured.
                     model.JreSetting = true;
                     UserModel.WriteLog($"Save _mode DoWork 2");
-                    UserModel.SaveToGlobal(model);
+                    done = UserModel.SaveToGlobal(model);
+                    if (!done) ErrorHandle(RetCode.Error_Failed_Update_Config);
                 }
 
                 // DialogResult must be set on the UI thread, and setting it closes the dialog.

@@ -121,7 +121,8 @@ namespace RallaVia
                         // parameters were applied.
                         model.HttpSetting = true;
                         UserModel.WriteLog($"Save _mode DoWork 3");
-                        UserModel.SaveToGlobal(model);
+                        done = UserModel.SaveToGlobal(model);
+                        if (!done) ErrorHandle(RetCode.Error_Failed_Update_Config);
                     }
                 }
 

@@ -133,20 +133,22 @@ namespace RallaVia
                         {
                             try
                             {
-                                Process proc = new Process();
-                                proc.StartInfo.UseShellExecute = false;
-                                proc.StartInfo.RedirectStandardOutput = true;
-                                proc.StartInfo.CreateNoWindow = true;
-                                // The //US// command updates an existing service's parameters, so
-                                // a service named Globals.serviceName must already be installed.
-                                // The path is relative to the working directory.
-                                proc.StartInfo.FileName = Globals.tomcatPath + "bin\\Tomcat9.exe";
-                                proc.StartInfo.Arguments = " //US//" + Globals.serviceName + " --Jvm=\"" + jvmPath + "\"";
-                                proc.Start();
-                                // Waiting keeps the two updates of the same service from running
-                                // at once. Only an exception from launching the tool reaches the
-                                // catch; the exit code is not read.
-                                proc.WaitForExit();
+                                using (Process proc = new Process())
+                                {
+                                    proc.StartInfo.UseShellExecute = false;
+                                    proc.StartInfo.RedirectStandardOutput = true;
+                                    proc.StartInfo.CreateNoWindow = true;
+                                    // The //US// command updates an existing service's parameters, so
+                                    // a service named Globals.serviceName must already be installed.
+                                    // The path is relative to the working directory.
+                                    proc.StartInfo.FileName = Globals.tomcatPath + "bin\\Tomcat9.exe";
+                                    proc.StartInfo.Arguments = " //US//" + Globals.serviceName + " --Jvm=\"" + jvmPath + "\"";
+                                    proc.Start();
+                                    // Waiting keeps the two updates of the same service from running
+                                    // at once. Only an exception from launching the tool reaches the
+                                    // catch; the exit code is not read.
+                                    proc.WaitForExit();
+                                }
                             }
                             catch (Exception)
                             {
@@ -158,16 +160,18 @@ namespace RallaVia
 
                             try
                             {
-                                Process memProc = new Process();
-                                memProc.StartInfo.UseShellExecute = false;
-                                memProc.StartInfo.RedirectStandardOutput = true;
-                                memProc.StartInfo.CreateNoWindow = true;
-                                memProc.StartInfo.FileName = Globals.tomcatPath + "bin\\Tomcat9.exe";
-                                // Initial and maximum heap get the same value, so the heap is
-                                // fixed. For example, 2048 gives --JvmMs=2048 --JvmMx=2048.
-                                memProc.StartInfo.Arguments = " //US//" + Globals.serviceName + " --JvmMs=" + model.MemorySizeMB + " --JvmMx=" + model.MemorySizeMB;
-                                memProc.Start();
-                                memProc.WaitForExit();
+                                using (Process memProc = new Process())
+                                {
+                                    memProc.StartInfo.UseShellExecute = false;
+                                    memProc.StartInfo.RedirectStandardOutput = true;
+                                    memProc.StartInfo.CreateNoWindow = true;
+                                    memProc.StartInfo.FileName = Globals.tomcatPath + "bin\\Tomcat9.exe";
+                                    // Initial and maximum heap get the same value, so the heap is
+                                    // fixed. For example, 2048 gives --JvmMs=2048 --JvmMx=2048.
+                                    memProc.StartInfo.Arguments = " //US//" + Globals.serviceName + " --JvmMs=" + model.MemorySizeMB + " --JvmMx=" + model.MemorySizeMB;
+                                    memProc.Start();
+                                    memProc.WaitForExit();
+                                }
                             }
                             catch (Exception)
                             {
@@ -358,7 +362,14 @@ namespace RallaVia
 
                         return temp;
                     });
-                }, ct);
+                }, ct).ContinueWith(t =>
+                {
+                    // A body that threw, or a task cancelled before its body ran, never reached
+                    // End, so the dialog is closed here with false.
+                    RealClose = true;
+                    if (t.IsFaulted) MainWindow.log.Error("DoWork:" + t.Exception.GetBaseException().Message);
+                    this.Dispatcher.Invoke(() => { this.DialogResult = false; });
+                }, TaskContinuationOptions.NotOnRanToCompletion);
                  } catch (Exception ex)
             {
                 // Reached only if starting the task throws. Exceptions raised inside the task body
@@ -370,8 +381,8 @@ namespace RallaVia
 
         /// <summary>
         /// Until the work ends, every close is vetoed. If abort is allowed, the view switches to
-        /// the abort text and the token is cancelled, and the window closes when the task reaches
-        /// End. Otherwise the request is ignored.
+        /// the abort text and the token is cancelled, and the window closes when the task ends.
+        /// Otherwise the request is ignored.
         /// </summary>
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {

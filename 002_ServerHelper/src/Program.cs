@@ -90,15 +90,22 @@ namespace ServerHelper
             }
             Console.WriteLine("Handle Environment variable...done");
 
-            switch (command)
+            try
             {
-                case PPCommand.Install:
-                    replaceServicebatchoptCommand(option, memory);
-                    RunServerBatInstall();
-                    break;
-                case PPCommand.Uninstall:
-                    RunServerBatUninstall();
-                    break;
+                switch (command)
+                {
+                    case PPCommand.Install:
+                        replaceServicebatchoptCommand(option, memory);
+                        RunServerBatInstall();
+                        break;
+                    case PPCommand.Uninstall:
+                        RunServerBatUninstall();
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
             }
 
             // Restore runs whatever the install or uninstall returned; the boolean results are
@@ -168,7 +175,7 @@ namespace ServerHelper
 
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.RedirectStandardOutput = true;
-                proc.StartInfo.RedirectStandardError = true;
+                proc.StartInfo.RedirectStandardError = false;
                 proc.StartInfo.CreateNoWindow = true;
                 proc.StartInfo.WorkingDirectory = tomcatPath + @"bin";
                 // All paths are relative to the current working directory, not to the executable's
@@ -177,13 +184,14 @@ namespace ServerHelper
                 proc.StartInfo.Arguments = " uninstall";
                 proc.Start();
                 // Output is read fully before WaitForExit so a full pipe cannot block the child.
-                // Standard error is redirected but never read.
+                // Standard error is not redirected, so it cannot fill an unread pipe.
                 string outputStr = proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
                 Console.WriteLine(outputStr);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.WriteLine(e.Message);
                 return false;
             }
             return true;
@@ -196,7 +204,7 @@ namespace ServerHelper
 
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.RedirectStandardOutput = true;
-                proc.StartInfo.RedirectStandardError = true;
+                proc.StartInfo.RedirectStandardError = false;
                 proc.StartInfo.CreateNoWindow = true;
                 proc.StartInfo.WorkingDirectory = tomcatPath + @"bin";
                 proc.StartInfo.FileName = tomcatPath + @"bin\cylebex-windows-service_ForCSharp.bat";
@@ -206,8 +214,9 @@ namespace ServerHelper
                 proc.WaitForExit();
                 Console.WriteLine(outputStr);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.WriteLine(e.Message);
                 return false;
             }
             return true;
