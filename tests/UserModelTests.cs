@@ -27,7 +27,7 @@ namespace RallaVia.Tests
 
             string file = File.ReadAllText(Globals.settingFilePath);
             Assert.DoesNotContain("secret", file);
-            Assert.Equal(JsonConvert.SerializeObject(model), JsonConvert.SerializeObject(UserModel.LoadFromGolbal()));
+            Assert.Equal(JsonConvert.SerializeObject(model), JsonConvert.SerializeObject(UserModel.LoadFromGlobal()));
         }
 
         [Fact]
@@ -41,7 +41,7 @@ namespace RallaVia.Tests
             }
 
             Assert.True(UserModel.SaveToGlobal(new UserModel { HttpPort = "2" }));
-            Assert.Equal("2", UserModel.LoadFromGolbal().HttpPort);
+            Assert.Equal("2", UserModel.LoadFromGlobal().HttpPort);
         }
 
         [Fact]
@@ -50,7 +50,7 @@ namespace RallaVia.Tests
             UserModel.SaveToGlobal(new UserModel { HttpPort = "1" });
             File.WriteAllText(Globals.settingFilePath, "not an encoded setting");
 
-            Assert.Equal(JsonConvert.SerializeObject(new UserModel()), JsonConvert.SerializeObject(UserModel.LoadFromGolbal()));
+            Assert.Equal(JsonConvert.SerializeObject(new UserModel()), JsonConvert.SerializeObject(UserModel.LoadFromGlobal()));
         }
 
         [Fact]
@@ -58,7 +58,7 @@ namespace RallaVia.Tests
         {
             UserModel.SaveToGlobal(new UserModel { MemorySizeMB = "2048", JreSetting = true, HttpSetting = true });
 
-            UserModel loaded = UserModel.LoadFromGolbal();
+            UserModel loaded = UserModel.LoadFromGlobal();
 
             Assert.False(loaded.JreSetting);
             Assert.True(loaded.HttpSetting);

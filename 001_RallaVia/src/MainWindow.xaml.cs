@@ -59,7 +59,7 @@ namespace RallaVia
         {
             // The saved model is loaded before InitializeComponent so every field below can be
             // filled from it as soon as the controls exist.
-            _model = UserModel.LoadFromGolbal();
+            _model = UserModel.LoadFromGlobal();
             serverControl = new ServerControl();
             InitializeComponent();
 

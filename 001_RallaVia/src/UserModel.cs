@@ -266,7 +266,7 @@ namespace RallaVia
         /// or empty, it falls back to the same per-user settings path as Load, with the same
         /// defaults and memory reset.
         /// </summary>
-        public static UserModel LoadFromGolbal()
+        public static UserModel LoadFromGlobal()
         {
             string json = "";
 
