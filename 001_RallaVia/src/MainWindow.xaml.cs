@@ -1097,7 +1097,7 @@ namespace RallaVia
                     serverStateLabel.Content = Properties.Resources.IDC_SERVER_STATE_STOP;
                     if (WizardWnd != null) WizardWnd.serverStateLabel.Content = serverStateLabel.Content;
                     if (WizardWnd != null) WizardWnd.IsServerStarted = false;
-                    JRESelectButon.IsEnabled = true;
+                    JRESelectButton.IsEnabled = true;
                     JRESetButton.IsEnabled = true;
                     ramTextBox.IsEnabled = true;
                     httpPortTextBox.IsEnabled = true;
@@ -1111,7 +1111,7 @@ namespace RallaVia
                     {
                         certificatePasswordTextBox.IsEnabled = true;
                         certificatePathTextBox.IsEnabled = true;
-                        certificateSelectButon.IsEnabled = true;
+                        certificateSelectButton.IsEnabled = true;
                     }
                     databaseUsernameTextBox.IsEnabled = true;
                     databasePasswordTextBox.IsEnabled = true;
@@ -1122,7 +1122,7 @@ namespace RallaVia
                     databaseTestButton.IsEnabled = _model.DatabaseSetting;
                     databaseSetButton.IsEnabled = true;
                     AdminCanViewAllcheckBox.IsEnabled = true;
-                    dataSourcePathSelectButon.IsEnabled = true;
+                    dataSourcePathSelectButton.IsEnabled = true;
                     MSSQLGrid.IsEnabled = true;
                     stopServerButton.IsEnabled = false;
                     if (WizardWnd != null) WizardWnd.stopServerButton.IsEnabled = stopServerButton.IsEnabled;
@@ -1152,7 +1152,7 @@ namespace RallaVia
                     serverStateLabel.Content = Properties.Resources.IDC_SERVER_STATE_ON_STARTING;
                     if (WizardWnd != null) WizardWnd.serverStateLabel.Content = serverStateLabel.Content;
                     if (WizardWnd != null) WizardWnd.IsServerStarted = false;
-                    JRESelectButon.IsEnabled = false;
+                    JRESelectButton.IsEnabled = false;
                     JRESetButton.IsEnabled = false;
                     ramTextBox.IsEnabled = false;
                     httpPortTextBox.IsEnabled = false;
@@ -1164,7 +1164,7 @@ namespace RallaVia
                     {
                         certificatePasswordTextBox.IsEnabled = false;
                         certificatePathTextBox.IsEnabled = false;
-                        certificateSelectButon.IsEnabled = false;
+                        certificateSelectButton.IsEnabled = false;
                     }
                     databaseUsernameTextBox.IsEnabled = false;
                     databasePasswordTextBox.IsEnabled = false;
@@ -1175,7 +1175,7 @@ namespace RallaVia
                     databaseTestButton.IsEnabled = false;
                     databaseSetButton.IsEnabled = false;
                     AdminCanViewAllcheckBox.IsEnabled = false;
-                    dataSourcePathSelectButon.IsEnabled = false;
+                    dataSourcePathSelectButton.IsEnabled = false;
                     MSSQLGrid.IsEnabled = false;
                     stopServerButton.IsEnabled = true;
                     if (WizardWnd != null) WizardWnd.stopServerButton.IsEnabled = stopServerButton.IsEnabled;
@@ -1196,7 +1196,7 @@ namespace RallaVia
                     serverStateLabel.Content = Properties.Resources.IDC_SERVER_STATE_START;
                     if (WizardWnd != null) WizardWnd.serverStateLabel.Content = serverStateLabel.Content;
                     if (WizardWnd != null) WizardWnd.IsServerStarted = true;
-                    JRESelectButon.IsEnabled = false;
+                    JRESelectButton.IsEnabled = false;
                     JRESetButton.IsEnabled = false;
                     ramTextBox.IsEnabled = false;
                     httpPortTextBox.IsEnabled = false;
@@ -1209,7 +1209,7 @@ namespace RallaVia
                     {
                         certificatePasswordTextBox.IsEnabled = false;
                         certificatePathTextBox.IsEnabled = false;
-                        certificateSelectButon.IsEnabled = false;
+                        certificateSelectButton.IsEnabled = false;
                     }
                     databaseUsernameTextBox.IsEnabled = false;
                     databasePasswordTextBox.IsEnabled = false;
@@ -1219,7 +1219,7 @@ namespace RallaVia
                     databaseTypePostgreSQLRadioButton.IsEnabled = false;
                     databaseTestButton.IsEnabled = false;
                     databaseSetButton.IsEnabled = false;
-                    dataSourcePathSelectButon.IsEnabled = false;
+                    dataSourcePathSelectButton.IsEnabled = false;
                     MSSQLGrid.IsEnabled = false;
                     stopServerButton.IsEnabled = true;
                     if (WizardWnd != null) WizardWnd.stopServerButton.IsEnabled = stopServerButton.IsEnabled;
@@ -1283,7 +1283,7 @@ namespace RallaVia
                     serverStateLabel.Content = Properties.Resources.IDC_SERVER_STATE_STOPING;
                     if (WizardWnd != null) WizardWnd.serverStateLabel.Content = serverStateLabel.Content;
                     if (WizardWnd != null) WizardWnd.IsServerStarted = false;
-                    JRESelectButon.IsEnabled = false;
+                    JRESelectButton.IsEnabled = false;
                     JRESetButton.IsEnabled = false;
                     ramTextBox.IsEnabled = false;
                     httpPortTextBox.IsEnabled = false;
@@ -1296,7 +1296,7 @@ namespace RallaVia
                     {
                         certificatePasswordTextBox.IsEnabled = false;
                         certificatePathTextBox.IsEnabled = false;
-                        certificateSelectButon.IsEnabled = false;
+                        certificateSelectButton.IsEnabled = false;
                     }
                     databaseUsernameTextBox.IsEnabled = false;
                     databasePasswordTextBox.IsEnabled = false;
@@ -1306,7 +1306,7 @@ namespace RallaVia
                     databaseTypePostgreSQLRadioButton.IsEnabled = false;
                     databaseTestButton.IsEnabled = false;
                     databaseSetButton.IsEnabled = false;
-                    dataSourcePathSelectButon.IsEnabled = false;
+                    dataSourcePathSelectButton.IsEnabled = false;
                     MSSQLGrid.IsEnabled = false;
                     stopServerButton.IsEnabled = false;
                     if (WizardWnd != null) WizardWnd.stopServerButton.IsEnabled = stopServerButton.IsEnabled;
@@ -1321,7 +1321,7 @@ namespace RallaVia
                     serverStateLabel.Content = "";
                     if (WizardWnd != null) WizardWnd.serverStateLabel.Content = serverStateLabel.Content;
                     if (WizardWnd != null) WizardWnd.IsServerStarted = false;
-                    JRESelectButon.IsEnabled = false;
+                    JRESelectButton.IsEnabled = false;
                     JRESetButton.IsEnabled = false;
                     ramTextBox.IsEnabled = false;
                     httpPortTextBox.IsEnabled = false;
@@ -1333,7 +1333,7 @@ namespace RallaVia
                     {
                         certificatePasswordTextBox.IsEnabled = false;
                         certificatePathTextBox.IsEnabled = false;
-                        certificateSelectButon.IsEnabled = false;
+                        certificateSelectButton.IsEnabled = false;
                     }
                     databaseUsernameTextBox.IsEnabled = false;
                     databasePasswordTextBox.IsEnabled = false;
@@ -1344,7 +1344,7 @@ namespace RallaVia
                     databaseTestButton.IsEnabled = false;
                     databaseSetButton.IsEnabled = false;
                     AdminCanViewAllcheckBox.IsEnabled = false;
-                    dataSourcePathSelectButon.IsEnabled = false;
+                    dataSourcePathSelectButton.IsEnabled = false;
                     MSSQLGrid.IsEnabled = false;
                     stopServerButton.IsEnabled = false;
                     if (WizardWnd != null) WizardWnd.stopServerButton.IsEnabled = stopServerButton.IsEnabled;
@@ -1772,7 +1772,7 @@ namespace RallaVia
         /// <summary>
         /// certification - Browse 
         /// </summary>
-        private void certificateSelectButon_Click(object sender, RoutedEventArgs e)
+        private void certificateSelectButton_Click(object sender, RoutedEventArgs e)
         {
             OpenFileDialog fileDialog = new OpenFileDialog();
             // With Multiselect off, the loop sets at most one path.
@@ -1795,7 +1795,7 @@ namespace RallaVia
         {
             certificatePathTextBox.IsEnabled = false;
             certificatePasswordTextBox.IsEnabled = false;
-            certificateSelectButon.IsEnabled = false;
+            certificateSelectButton.IsEnabled = false;
             useDefaultCertificate = true;
         }
 
@@ -1806,7 +1806,7 @@ namespace RallaVia
         {
             certificatePathTextBox.IsEnabled = true;
             certificatePasswordTextBox.IsEnabled = true;
-            certificateSelectButon.IsEnabled = true;
+            certificateSelectButton.IsEnabled = true;
             useDefaultCertificate = false;
         }
 
@@ -1917,7 +1917,7 @@ namespace RallaVia
         /// <summary>
         /// JRE Browse
         /// </summary>
-        private void JRESelectButon_Click(object sender, RoutedEventArgs e)
+        private void JRESelectButton_Click(object sender, RoutedEventArgs e)
         {
             using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
             {
@@ -1969,7 +1969,7 @@ namespace RallaVia
         /// <summary>
         /// File Location - Browse
         /// </summary>      
-        private void fileSelectButon_Click(object sender, RoutedEventArgs e)
+        private void fileSelectButton_Click(object sender, RoutedEventArgs e)
         {
             using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
             {
