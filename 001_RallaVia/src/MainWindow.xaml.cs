@@ -255,13 +255,13 @@ namespace RallaVia
             {
                 if (_model.ShowWizard)
                 {
-                    StartWindow _Wnd = new StartWindow();
-                    if (_Wnd.ShowDialog() == true)
+                    StartWindow startWindow = new StartWindow();
+                    if (startWindow.ShowDialog() == true)
                     {
                         // Mode 1 runs the setup wizard, and the application closes when the wizard
                         // ends, whatever its result. Any other mode only checks for an installed
                         // JRE.
-                        if (_Wnd.SelectedMode == 1)
+                        if (startWindow.SelectedMode == 1)
                         {
                             WizardWnd = new SetupWizard();
                             WizardWnd.Owner = this;
@@ -423,21 +423,20 @@ namespace RallaVia
 
                             // e.g.
                             // "{\"errorCode\": \"201\", \"message\": \"Server still in starting stage.\", \"data\": null}"
-                            JObject obb = (JObject)JsonConvert.DeserializeObject(result);
-                            string errorCode = obb["errorCode"].ToString();
-                            string vdata = obb["data"].ToString();
+                            JObject body = (JObject)JsonConvert.DeserializeObject(result);
+                            string errorCode = body["errorCode"].ToString();
+                            string data = body["data"].ToString();
 
                             // Only errorCode "200" has a data object to deserialize; any other
                             // code returns its message through ErrorString.
                             if (errorCode == "200")
                             {
-                                ServiceStatus obj = JsonConvert.DeserializeObject<ServiceStatus>(vdata);
-                                return obj;
+                                return JsonConvert.DeserializeObject<ServiceStatus>(data);
                             }
                             else
                             {
                                 log.Error("GetServiceStatus : " + result);
-                                string message = obb["message"].ToString();
+                                string message = body["message"].ToString();
 
                                 ErrorCode = errorCode;
                                 ErrorString = message;
@@ -526,13 +525,13 @@ namespace RallaVia
 
                                     // e.g.
                                     // "{\"errorCode\": \"201\", \"message\": \"Server still in starting stage.\", \"data\": null}"
-                                    JObject obb = (JObject)JsonConvert.DeserializeObject(result);
-                                    string errorCode = obb["errorCode"].ToString();
-                                    string vdata = obb["data"].ToString();
+                                    JObject body = (JObject)JsonConvert.DeserializeObject(result);
+                                    string errorCode = body["errorCode"].ToString();
+                                    string data = body["data"].ToString();
 
                                     if (errorCode == "200")
                                     {
-                                        if (vdata == "false")
+                                        if (data == "false")
                                         {
                                             bgwWorker.ReportProgress(0, ServerStateCode.Starting);
                                         }
@@ -606,8 +605,7 @@ namespace RallaVia
             {
                 // UserState always holds a ServerStateCode passed to ReportProgress; a failed cast
                 // is only logged.
-                ServerStateCode obj = (ServerStateCode)(e.UserState);
-                changeServerStateLights(obj);
+                changeServerStateLights((ServerStateCode)e.UserState);
             }
             catch (Exception ex)
             {
@@ -780,14 +778,14 @@ namespace RallaVia
 
 
             // RAM必須可以轉成乾淨Int, 不可小於4096 (4GB), 不可大於實體安裝大小
-            UInt64 validntMemorySizeMB = 0;
+            UInt64 parsedMemorySizeMB = 0;
             // The memory value must parse as an unsigned integer, be above 0, and not exceed
             // physical memory. Values below 4096 only show a tip. On a 16384 MB machine, "8192"
             // passes, "2048" shows the tip, and "abc", "0" or "20000" show the size error.
-            Boolean validntMemorySizeMBresult = UInt64.TryParse(memorySizeMB, out validntMemorySizeMB);
-            if ((validntMemorySizeMB > 0) && (validntMemorySizeMB <= this.memorySizeMB) && (validntMemorySizeMBresult))
+            Boolean memorySizeMBParsed = UInt64.TryParse(memorySizeMB, out parsedMemorySizeMB);
+            if ((parsedMemorySizeMB > 0) && (parsedMemorySizeMB <= this.memorySizeMB) && (memorySizeMBParsed))
             {
-                if (validntMemorySizeMB < 4096)
+                if (parsedMemorySizeMB < 4096)
                 {
                     MessageBox.Show(RallaVia.Properties.Resources.IDC_MEMORY_TIP,
                                     RallaVia.Properties.Resources.IDC_APPLICATION_TITLE,
@@ -1241,11 +1239,11 @@ namespace RallaVia
                     {
                         string ErrorCode = "";
                         string ErrorString = "";
-                        ServiceStatus obj = GetServiceStatus(ref ErrorCode, ref ErrorString);
-                        if (obj != null)
+                        ServiceStatus status = GetServiceStatus(ref ErrorCode, ref ErrorString);
+                        if (status != null)
                         {
-                            string contactImageTransferStatus = obj.contactImageTransferStatus;
-                            string backUpFolder = obj.backUpFolder;
+                            string contactImageTransferStatus = status.contactImageTransferStatus;
+                            string backUpFolder = status.backUpFolder;
 
                             // IN_PROGRESS shows the update tip, TRANSFER_ERROR shows the backup
                             // folder, and any other value or a failed request hides the tip.
@@ -1256,8 +1254,7 @@ namespace RallaVia
                             }
                             else if (contactImageTransferStatus.Equals("TRANSFER_ERROR"))
                             {
-                                string vv = string.Format(Properties.Resources.IDC_TRANSFER_ERROR, backUpFolder);
-                                serverStartTip.Text = vv;
+                                serverStartTip.Text = string.Format(Properties.Resources.IDC_TRANSFER_ERROR, backUpFolder);
                                 serverStartTip.Visibility = Visibility.Visible;
                             }
                             else
@@ -1366,11 +1363,11 @@ namespace RallaVia
             } 
             string ErrorCode = "";
             string ErrorString = "";
-            ServiceStatus obj = GetServiceStatus(ref ErrorCode, ref ErrorString);
-            if (obj != null)
+            ServiceStatus status = GetServiceStatus(ref ErrorCode, ref ErrorString);
+            if (status != null)
             {
-                string contactImageTransferStatus = obj.contactImageTransferStatus;
-                string backUpFolder = obj.backUpFolder;
+                string contactImageTransferStatus = status.contactImageTransferStatus;
+                string backUpFolder = status.backUpFolder;
 
                 if (contactImageTransferStatus.Equals("IN_PROGRESS"))
                 {
@@ -1379,8 +1376,7 @@ namespace RallaVia
                 }
                 else if (contactImageTransferStatus.Equals("TRANSFER_ERROR"))
                 {
-                    string vv = string.Format(Properties.Resources.IDC_TRANSFER_ERROR, backUpFolder);
-                    serverStartTip.Text = vv;
+                    serverStartTip.Text = string.Format(Properties.Resources.IDC_TRANSFER_ERROR, backUpFolder);
                     serverStartTip.Visibility = Visibility.Visible;
                 }
                 else
@@ -1405,7 +1401,7 @@ namespace RallaVia
         /// </summary>
         private void databaseSetButton_Click(object sender, RoutedEventArgs e)
         {
-            VDBUpdateConfig VDBUpdateConfig = new VDBUpdateConfig();
+            VDBUpdateConfig vDBUpdateConfig = new VDBUpdateConfig();
 
             string serverName = databaseServerNameTextBox.Text;
             string databaseName = databaseTableNameTextBox.Text;
@@ -1463,8 +1459,8 @@ namespace RallaVia
                         UserModel.WriteLog("Save _mode databaseSetButton_Click mssql");
                         UserModel.SaveToGlobal(_model);
 
-                        VDBUpdateConfig.DoWork(_model);
-                        VDBUpdateConfig.ShowDialog();
+                        vDBUpdateConfig.DoWork(_model);
+                        vDBUpdateConfig.ShowDialog();
 
                         if (_model.JreSetting && _model.HttpSetting && _model.DatabaseSetting)
                         {
@@ -1485,8 +1481,7 @@ namespace RallaVia
                         else if (string.IsNullOrWhiteSpace(sqlUsername)) displayTitle = Properties.Resources.IDC_DATABASE_USERNAME;
                         else if (string.IsNullOrWhiteSpace(sqlPassword)) displayTitle = Properties.Resources.IDC_DATABASE_PASSWORD;
                         displayTitle = displayTitle.Replace(":", "").Replace("：", "");
-                        string vv = string.Format(Properties.Resources.IDS_PARA_FAIL, displayTitle);
-                        MessageBox.Show(vv,
+                        MessageBox.Show(string.Format(Properties.Resources.IDS_PARA_FAIL, displayTitle),
                         RallaVia.Properties.Resources.IDC_WARNING_DLG_TITLE,
                         MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
@@ -1512,8 +1507,8 @@ namespace RallaVia
                         _model.DatabaseSetting = false;
                         UserModel.WriteLog("Save _mode databaseSetButton_Click postgres");
                         UserModel.SaveToGlobal(_model);
-                        VDBUpdateConfig.DoWork(_model);
-                        VDBUpdateConfig.ShowDialog();
+                        vDBUpdateConfig.DoWork(_model);
+                        vDBUpdateConfig.ShowDialog();
 
                         if (_model.JreSetting && _model.HttpSetting && _model.DatabaseSetting)
                         {
@@ -1534,8 +1529,7 @@ namespace RallaVia
                         else if (string.IsNullOrWhiteSpace(username)) displayTitle = Properties.Resources.IDC_DATABASE_USERNAME;
                         else if (string.IsNullOrWhiteSpace(password)) displayTitle = Properties.Resources.IDC_DATABASE_PASSWORD;
                         displayTitle = displayTitle.Replace(":", "").Replace("：", "");
-                        string vv = string.Format(Properties.Resources.IDS_PARA_FAIL, displayTitle);
-                        MessageBox.Show(vv,
+                        MessageBox.Show(string.Format(Properties.Resources.IDS_PARA_FAIL, displayTitle),
                         RallaVia.Properties.Resources.IDC_WARNING_DLG_TITLE,
                         MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
@@ -1615,8 +1609,7 @@ namespace RallaVia
                     else if ((string.IsNullOrWhiteSpace(certificatePath)) && (!useDefaultCertificate)) displayTitle = Properties.Resources.IDC_CERTIFICATE_PATH;
                     else if ((string.IsNullOrWhiteSpace(certificatePassword)) && (!useDefaultCertificate)) displayTitle = Properties.Resources.IDC_CERTIFICATE_PASSWORD;
                     displayTitle = displayTitle.Replace(":", "").Replace("：", "");
-                    string vv = string.Format(Properties.Resources.IDS_PARA_FAIL, displayTitle);
-                    MessageBox.Show(vv,
+                    MessageBox.Show(string.Format(Properties.Resources.IDS_PARA_FAIL, displayTitle),
                     RallaVia.Properties.Resources.IDC_WARNING_DLG_TITLE,
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -1815,7 +1808,7 @@ namespace RallaVia
         /// </summary>
         private void JRESetButton_Click(object sender, RoutedEventArgs e)
         {
-            VJavaOptionUpdateConfig VJavaOptionUpdateConfig = new VJavaOptionUpdateConfig();
+            VJavaOptionUpdateConfig vJavaOptionUpdateConfig = new VJavaOptionUpdateConfig();
             string jREPath = JREPathTextBox.Text;
             string ramsize = ramTextBox.Text;
             string errorMessage = "";
@@ -1830,11 +1823,11 @@ namespace RallaVia
 
                     // RAM必須可以轉成乾淨Int, 不可小於4096 (4GB), 不可大於實體安裝大小
                     Boolean validated = true;
-                    UInt64 validntRAMsize = 0;
-                    Boolean validntRAMsizeresult = UInt64.TryParse(ramsize, out validntRAMsize);
-                    if ((validntRAMsize > 0) && (validntRAMsize <= memorySizeMB) && (validntRAMsizeresult))
+                    UInt64 parsedRAMsize = 0;
+                    Boolean ramsizeParsed = UInt64.TryParse(ramsize, out parsedRAMsize);
+                    if ((parsedRAMsize > 0) && (parsedRAMsize <= memorySizeMB) && (ramsizeParsed))
                     {
-                        if (validntRAMsize < 4096)
+                        if (parsedRAMsize < 4096)
                         {
                             MessageBox.Show(RallaVia.Properties.Resources.IDC_MEMORY_TIP,
                                             RallaVia.Properties.Resources.IDC_APPLICATION_TITLE,
@@ -1858,8 +1851,8 @@ namespace RallaVia
                                     _model.JreSetting = false;
                                     UserModel.WriteLog("Save _mode JRESetButton_Click");
                                     UserModel.SaveToGlobal(_model);
-                                    VJavaOptionUpdateConfig.DoWork(_model);
-                                    VJavaOptionUpdateConfig.ShowDialog();
+                                    vJavaOptionUpdateConfig.DoWork(_model);
+                                    vJavaOptionUpdateConfig.ShowDialog();
                                     if (_model.JreSetting && _model.HttpSetting && _model.DatabaseSetting)
                                     {
                                         startServerButton.IsEnabled = true;

@@ -49,8 +49,8 @@ namespace RallaVia
            // The default heap is 4096 MB only on machines with at least 4096 MB of physical RAM;
            // otherwise it is left empty. For example, 8 GB of RAM gives 8192 MB, which is 4096 or
            // more, so the value is "4096".
-           Microsoft.VisualBasic.Devices.Computer CI = new Microsoft.VisualBasic.Devices.Computer();
-           ulong myTotalPhysicalMemoryMB = CI.Info.TotalPhysicalMemory / 1024 / 1024;
+           Microsoft.VisualBasic.Devices.Computer computer = new Microsoft.VisualBasic.Devices.Computer();
+           ulong myTotalPhysicalMemoryMB = computer.Info.TotalPhysicalMemory / 1024 / 1024;
            if (myTotalPhysicalMemoryMB >= 4096)
                this.MemorySizeMB = "4096";
            else
@@ -236,8 +236,8 @@ namespace RallaVia
                     // Resets JRE saved
                     model.JreSetting = false;
 
-                    Microsoft.VisualBasic.Devices.Computer CI = new Microsoft.VisualBasic.Devices.Computer();
-                    ulong myTotalPhysicalMemoryMB = CI.Info.TotalPhysicalMemory / 1024 / 1024;
+                    Microsoft.VisualBasic.Devices.Computer computer = new Microsoft.VisualBasic.Devices.Computer();
+                    ulong myTotalPhysicalMemoryMB = computer.Info.TotalPhysicalMemory / 1024 / 1024;
                     if (myTotalPhysicalMemoryMB >= 4096)
                         model.MemorySizeMB = "4096";
                     else
@@ -249,8 +249,8 @@ namespace RallaVia
                 // Resets JRE saved since 0 memory
                 model.JreSetting = false;
 
-                Microsoft.VisualBasic.Devices.Computer CI = new Microsoft.VisualBasic.Devices.Computer();
-                ulong myTotalPhysicalMemoryMB = CI.Info.TotalPhysicalMemory / 1024 / 1024;
+                Microsoft.VisualBasic.Devices.Computer computer = new Microsoft.VisualBasic.Devices.Computer();
+                ulong myTotalPhysicalMemoryMB = computer.Info.TotalPhysicalMemory / 1024 / 1024;
                 if (myTotalPhysicalMemoryMB >= 4096)
                     model.MemorySizeMB = "4096";
                 else
@@ -325,8 +325,8 @@ namespace RallaVia
                     // Resets JRE saved
                     model.JreSetting = false;
 
-                    Microsoft.VisualBasic.Devices.Computer CI = new Microsoft.VisualBasic.Devices.Computer();
-                    ulong myTotalPhysicalMemoryMB = CI.Info.TotalPhysicalMemory / 1024 / 1024;
+                    Microsoft.VisualBasic.Devices.Computer computer = new Microsoft.VisualBasic.Devices.Computer();
+                    ulong myTotalPhysicalMemoryMB = computer.Info.TotalPhysicalMemory / 1024 / 1024;
                     if (myTotalPhysicalMemoryMB >= 4096)
                         model.MemorySizeMB = "4096";
                     else
@@ -337,8 +337,8 @@ namespace RallaVia
                 // Resets JRE saved since 0 memory
                 model.JreSetting = false;
 
-                Microsoft.VisualBasic.Devices.Computer CI = new Microsoft.VisualBasic.Devices.Computer();
-                ulong myTotalPhysicalMemoryMB = CI.Info.TotalPhysicalMemory / 1024 / 1024;
+                Microsoft.VisualBasic.Devices.Computer computer = new Microsoft.VisualBasic.Devices.Computer();
+                ulong myTotalPhysicalMemoryMB = computer.Info.TotalPhysicalMemory / 1024 / 1024;
                 if (myTotalPhysicalMemoryMB >= 4096)
                     model.MemorySizeMB = "4096";
                 else

@@ -88,17 +88,17 @@ namespace RallaVia
             {
                 UpdateProgress(ProgressCode.Start);
 
-                ConfigModifier cfgMod = new ConfigModifier(model);
+                ConfigModifier configModifier = new ConfigModifier(model);
                 bool done = false;
                 RetCode rc;
                 
                 if (model.ServerType == ServerType.MSSQL)
                 {
-                    rc = cfgMod.MSSQLTesting(UpdateProgress);
+                    rc = configModifier.MSSQLTesting(UpdateProgress);
                 }
                 else
                 {
-                    rc = cfgMod.PostgreSQLTest(UpdateProgress);
+                    rc = configModifier.PostgreSQLTest(UpdateProgress);
                 }
                 if (rc != RetCode.Success)
                 {
@@ -108,7 +108,7 @@ namespace RallaVia
                 {
                     // Apply runs only after a successful test, so the configuration is never
                     // changed for a database that failed the test.
-                    rc = cfgMod.DbParametersApply(UpdateProgress);
+                    rc = configModifier.DbParametersApply(UpdateProgress);
                     if (rc != RetCode.Success)
                     {
                         ErrorHandle(rc);

@@ -79,15 +79,15 @@ namespace RallaVia
             {
                 Thread.Sleep(1000);
                 UpdateProgress(ProgressCode.Start);
-                ConfigModifier cfgMod = new ConfigModifier(model);
+                ConfigModifier configModifier = new ConfigModifier(model);
                 RetCode rc;
                 if (model.ServerType == ServerType.MSSQL)
                 {
-                    rc = cfgMod.MSSQLTesting(UpdateProgress);
+                    rc = configModifier.MSSQLTesting(UpdateProgress);
                 }
                 else
                 {
-                    rc = cfgMod.PostgreSQLTest(UpdateProgress);
+                    rc = configModifier.PostgreSQLTest(UpdateProgress);
                 }
                 bool done = (rc == RetCode.Success);
 

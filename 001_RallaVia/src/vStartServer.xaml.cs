@@ -121,7 +121,7 @@ namespace RallaVia
                     Environment.SetEnvironmentVariable("JRE_HOME", model.JREHome, EnvironmentVariableTarget.Machine);
                     Debug.WriteLine("1 time : " + (System.DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss")));
 
-                    ConfigModifier s = new ConfigModifier(model);
+                    ConfigModifier configModifier = new ConfigModifier(model);
 
                     bool done = false;
 
@@ -191,11 +191,11 @@ namespace RallaVia
                     MainWindow.RunServerBatInstall(model);
 
                     #region Install search engine
-                    string _sessionKey = "";
+                    string sessionKey = "";
                     bool initElasticSearch = false;
                     // If the search server already answers, the whole install-and-start block is
                     // skipped.
-                    initElasticSearch = InstallElasticSearch.CheckSearchServerIsStart(ref _sessionKey);
+                    initElasticSearch = InstallElasticSearch.CheckSearchServerIsStart(ref sessionKey);
                     if (initElasticSearch == false)
                     {
                         Debug.WriteLine("very prepare time : " + (System.DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss")));
@@ -220,7 +220,7 @@ namespace RallaVia
                                 do
                                 {
                                     System.Threading.Thread.Sleep(500);
-                                    initElasticSearch = InstallElasticSearch.CheckSearchServerIsStart(ref _sessionKey);
+                                    initElasticSearch = InstallElasticSearch.CheckSearchServerIsStart(ref sessionKey);
                                     doCount++;
                                 } while (!initElasticSearch && doCount < tryCount);
                             }
@@ -244,7 +244,7 @@ namespace RallaVia
                                     do
                                     {
                                         System.Threading.Thread.Sleep(500);
-                                        initElasticSearch = InstallElasticSearch.CheckSearchServerIsStart(ref _sessionKey);
+                                        initElasticSearch = InstallElasticSearch.CheckSearchServerIsStart(ref sessionKey);
                                         doCount++;
                                     } while (!initElasticSearch && doCount < tryCount);
                                 }
@@ -282,7 +282,7 @@ namespace RallaVia
 
                     RetCode rc;
 
-                    rc = s.ServerParametersTesting(UpdateProgress, true);
+                    rc = configModifier.ServerParametersTesting(UpdateProgress, true);
 
                     log.Error("ServerParametersTesting rtn = " + rc);
 
@@ -307,12 +307,12 @@ namespace RallaVia
                     // "mssql", takes the PostgreSQL path.
                     if (model.ServerType == ServerType.MSSQL)
                     {
-                        rc = s.MSSQLTesting(UpdateProgress);
+                        rc = configModifier.MSSQLTesting(UpdateProgress);
                     }
                     else
                     {
                         log.Error("checkserver type " + "ServerType start postgres");
-                        rc = s.PostgreSQLTest(UpdateProgress);
+                        rc = configModifier.PostgreSQLTest(UpdateProgress);
                     }
 
                     log.Error("checkserver after post" + rc);
@@ -329,7 +329,7 @@ namespace RallaVia
                     log.Error("ServerAndDbParametersApply ");
 
 
-                    rc = s.ServerAndDbParametersApply(UpdateProgress, ct, ref IsCanBeAbort);
+                    rc = configModifier.ServerAndDbParametersApply(UpdateProgress, ct, ref IsCanBeAbort);
                     // An abort result comes from a cancelled apply and ends the run quietly,
                     // without an error box.
                     if (rc == RetCode.Error_PPAbort)
