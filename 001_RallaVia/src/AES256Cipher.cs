@@ -40,7 +40,7 @@ namespace RallaVia
 			{
 				for (int i = keyBytes.Length; i < lengthOfAes256Key; i++)
 				{
-					target.Add((byte)0);
+					target.Add(0);
 				}
 			}
 

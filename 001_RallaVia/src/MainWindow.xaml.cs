@@ -64,10 +64,9 @@ namespace RallaVia
             InitializeComponent();
 
             // 多國語言
-            var Install = InstallLanguage();
             // The culture is switched before any resource string is read, so later labels and
             // message boxes use the installed language.
-            CulturesHelper.ChangeCulture(Install);
+            CulturesHelper.ChangeCulture(InstallLanguage());
 
             // 設定Port欄位屬性
             DataObject.AddPastingHandler(httpPortTextBox, OnPaste);
@@ -1636,10 +1635,9 @@ namespace RallaVia
         /// </summary>
         private void databaseTestButton_Click(object sender, RoutedEventArgs e)
         {
-            UserModel tempModel = new UserModel();
             // tempModel is a copy of _model, so the values set below are tested without changing
             // or saving the applied settings.
-            tempModel = UserModel.DecodeFrom(_model.EncodeTo());
+            UserModel tempModel = UserModel.DecodeFrom(_model.EncodeTo());
             VDBVerifyConnection vDBVerifyConnection = new VDBVerifyConnection();
 
             string serverName = databaseServerNameTextBox.Text;
@@ -1652,7 +1650,6 @@ namespace RallaVia
             string sqlServerPort = sqlDatabaseServerPortTextBox.Text;
             string sqlServerInstanceName = sqlDatabaseServerInstanceTextBox.Text;
             string dataSourcePath = dataSourcePathTextBox.Text;
-            string errorMessage = "";
             if (serverType == ServerType.MSSQL)
             {
                 // When a required field is empty, nothing is tested and no message is shown.
@@ -1822,7 +1819,6 @@ namespace RallaVia
                 {
 
                     // RAM必須可以轉成乾淨Int, 不可小於4096 (4GB), 不可大於實體安裝大小
-                    Boolean validated = true;
                     UInt64 parsedRAMsize = 0;
                     Boolean ramsizeParsed = UInt64.TryParse(ramsize, out parsedRAMsize);
                     if ((parsedRAMsize > 0) && (parsedRAMsize <= memorySizeMB) && (ramsizeParsed))
@@ -1914,7 +1910,7 @@ namespace RallaVia
         {
             using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
             {
-                System.Windows.Forms.DialogResult result = dialog.ShowDialog();
+                dialog.ShowDialog();
                 if (!string.IsNullOrWhiteSpace(dialog.SelectedPath))
                 {
                     if (System.IO.File.Exists(dialog.SelectedPath + "\\bin\\java.exe"))
@@ -1966,7 +1962,7 @@ namespace RallaVia
         {
             using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
             {
-                System.Windows.Forms.DialogResult result = dialog.ShowDialog();
+                dialog.ShowDialog();
                 if (!string.IsNullOrWhiteSpace(dialog.SelectedPath))
                 {
                     dataSourcePathTextBox.Text = dialog.SelectedPath;

@@ -14,7 +14,7 @@ namespace RallaVia
             bool boolIsExist = false;            
             // Exact, case-sensitive match on ServiceName against every installed service.
             ServiceController scService = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == Globals.serviceName);
-            if (scService == (ServiceController)null) 
+            if (scService == null) 
             {
                 boolIsExist = false;                
             }

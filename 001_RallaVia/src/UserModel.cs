@@ -96,8 +96,7 @@ namespace RallaVia
 
        internal static UserModel DecodeFrom(string json)
        {
-           UserModel m = SecretUtil.DecodeFrom<UserModel>(json);
-           return m;
+           return SecretUtil.DecodeFrom<UserModel>(json);
        }
 
 

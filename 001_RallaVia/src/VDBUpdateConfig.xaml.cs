@@ -84,7 +84,7 @@ namespace RallaVia
         /// </summary>
         internal void DoWork(UserModel model)
         {
-            Task task = Task.Run(() =>
+            Task.Run(() =>
             {
                 UpdateProgress(ProgressCode.Start);
 
@@ -122,7 +122,7 @@ namespace RallaVia
                         // This is set before SaveToGlobal so the saved model records the finished
                         // setup.
                         model.DatabaseSetting = true;
-                        UserModel.WriteLog($"Save _mode DoWork");
+                        UserModel.WriteLog("Save _mode DoWork");
                         done = UserModel.SaveToGlobal(model);
                         if (!done) ErrorHandle(RetCode.Error_Failed_Update_Config);
                     }

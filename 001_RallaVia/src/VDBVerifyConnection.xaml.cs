@@ -75,7 +75,7 @@ namespace RallaVia
         /// </summary>
         internal void DoWork(UserModel model)
         {
-            Task task = Task.Run(() =>
+            Task.Run(() =>
             {
                 Thread.Sleep(1000);
                 UpdateProgress(ProgressCode.Start);

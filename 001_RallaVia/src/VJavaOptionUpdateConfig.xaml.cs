@@ -170,7 +170,7 @@ namespace RallaVia
                     // Set before saving so the stored settings record that the runtime was
                     // configured.
                     model.JreSetting = true;
-                    UserModel.WriteLog($"Save _mode DoWork 2");
+                    UserModel.WriteLog("Save _mode DoWork 2");
                     done = UserModel.SaveToGlobal(model);
                     if (!done) ErrorHandle(RetCode.Error_Failed_Update_Config);
                 }

@@ -98,7 +98,7 @@ namespace RallaVia
 
                 // Each stage reports its own progress codes through UpdateProgress, so the ticks
                 // follow the stages as they run.
-                rc = configModifier.ServerParametersTesting((code) => UpdateProgress(code), true);
+                rc = configModifier.ServerParametersTesting(UpdateProgress, true);
                 if (rc != RetCode.Success)
                 {
                     ErrorHandle(rc);
@@ -106,7 +106,7 @@ namespace RallaVia
                 else
                 {
                     // Applying runs only after the parameters passed testing.
-                    rc = configModifier.ServerParametersApply((code) => UpdateProgress(code));
+                    rc = configModifier.ServerParametersApply(UpdateProgress);
                     if (rc != RetCode.Success)
                     {
                         ErrorHandle(rc);
@@ -120,7 +120,7 @@ namespace RallaVia
                         // Set before saving so the stored settings record that the server
                         // parameters were applied.
                         model.HttpSetting = true;
-                        UserModel.WriteLog($"Save _mode DoWork 3");
+                        UserModel.WriteLog("Save _mode DoWork 3");
                         done = UserModel.SaveToGlobal(model);
                         if (!done) ErrorHandle(RetCode.Error_Failed_Update_Config);
                     }

@@ -357,10 +357,9 @@ namespace RallaVia
                     // shown with ShowDialog.
                     this.Dispatcher.Invoke<bool?>(() =>
                     {
-                        bool? temp = done;
-                        this.DialogResult = temp;
+                        this.DialogResult = done;
 
-                        return temp;
+                        return done;
                     });
                 }, ct).ContinueWith(t =>
                 {
