@@ -2139,7 +2139,7 @@ namespace RallaVia
             {
                 // Writes wctsetting.json under the common application data folder, creating the
                 // folder if needed and overwriting any existing file.
-                string currentFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData); 
+                string currentFolder = Globals.programDataPath;
                 string newFolder = currentFolder+"\\WorldCardTeamServer";
                 if (!System.IO.Directory.Exists(newFolder))
                 {

@@ -63,7 +63,7 @@ namespace RallaVia
            this.CertificatePassword = Globals.defaultCertificatePassword;
            this.UseDefaultCertificate = true;
             this.ServerName = "localhost";
-           this.ServerType = "POSTGRESQL";
+           this.ServerType = RallaVia.ServerType.PostgreSQL;
            this.DatabaseName = "worldcardteam";
            this.ServerPort = "5432";
            this.Username = "postgres";
@@ -75,7 +75,7 @@ namespace RallaVia
            this.SqlServerPort = "1433";
            // ConnectionType "PORT" makes SqlServerPort required. Any other value skips the port
            // check.
-           this.ConnectionType = "PORT";
+           this.ConnectionType = RallaVia.ConnectionType.Port;
            this.SqlUsername = "";
            this.SqlPassword = "";
 
@@ -141,7 +141,7 @@ namespace RallaVia
         /// </summary>
         public bool IsDatabaseValidParameters()
         {
-            if (this.ServerType == "POSTGRESQL")
+            if (this.ServerType == RallaVia.ServerType.PostgreSQL)
             {
                 bool isValid = !string.IsNullOrWhiteSpace(this.ServerName) &&
                         !string.IsNullOrWhiteSpace(this.ServerPort) &&
@@ -151,7 +151,7 @@ namespace RallaVia
             }
             else
             {
-                if (this.ConnectionType == "PORT")
+                if (this.ConnectionType == RallaVia.ConnectionType.Port)
                 {
                     bool isValid = !string.IsNullOrWhiteSpace(this.SqlServerName) &&
                         !string.IsNullOrWhiteSpace(this.SqlServerPort) &&
