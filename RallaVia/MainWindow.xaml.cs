@@ -2139,8 +2139,7 @@ namespace RallaVia
             {
                 // Writes wctsetting.json under the common application data folder, creating the
                 // folder if needed and overwriting any existing file.
-                string currentFolder = Globals.programDataPath;
-                string newFolder = currentFolder+"\\WorldCardTeamServer";
+                string newFolder = Globals.programDataPath + "\\WorldCardTeamServer";
                 if (!System.IO.Directory.Exists(newFolder))
                 {
                     System.IO.Directory.CreateDirectory(newFolder);

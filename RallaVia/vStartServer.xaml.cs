@@ -192,10 +192,9 @@ namespace RallaVia
 
                     #region Install search engine
                     string sessionKey = "";
-                    bool initElasticSearch = false;
                     // If the search server already answers, the whole install-and-start block is
                     // skipped.
-                    initElasticSearch = InstallElasticSearch.CheckSearchServerIsStart(ref sessionKey);
+                    bool initElasticSearch = InstallElasticSearch.CheckSearchServerIsStart(ref sessionKey);
                     if (initElasticSearch == false)
                     {
                         Debug.WriteLine("very prepare time : " + (System.DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss")));
