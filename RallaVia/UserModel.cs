@@ -364,14 +364,14 @@ namespace RallaVia
 
             string json = model.EncodeTo();
 
-            string configFileFullPath = Path.GetDirectoryName(Globals.settingFilePath);
+            string settingFolderPath = Path.GetDirectoryName(Globals.settingFilePath);
             string mysettingfilepath = Globals.settingFilePath;
 
             // The directory is created outside the lock, and CreateDirectory does nothing if it
             // already exists.
-            if (!Directory.Exists(configFileFullPath))
+            if (!Directory.Exists(settingFolderPath))
             {
-                Directory.CreateDirectory(configFileFullPath); // Create directory
+                Directory.CreateDirectory(settingFolderPath); // Create directory
             }
 
             lock (m_sLockSettingSavingFlag)

@@ -133,20 +133,20 @@ namespace ServerHelper
             if (File.Exists(srv_path))
             {
                 string result = "";
-                string l = "";
+                string line = "";
                 using (StreamReader sr = new StreamReader(srv_path))
                 {
                     sr.BaseStream.Seek(0, SeekOrigin.Begin);
-                    while ((l = sr.ReadLine()) != null)
+                    while ((line = sr.ReadLine()) != null)
                     {
 
                         // Replacement is plain text; an empty option or memory removes the
                         // placeholder rather than leaving it.
-                        l = l.Replace(";-DCustitem=cust", option);
-                        l = l.Replace("#memorysize#", memory);
+                        line = line.Replace(";-DCustitem=cust", option);
+                        line = line.Replace("#memorysize#", memory);
                         // Lines are rejoined with CRLF, and WriteLine adds one more line break at
                         // the end of the output.
-                        result += l + "\r\n";
+                        result += line + "\r\n";
                     }
                     sr.Close();
                 }
