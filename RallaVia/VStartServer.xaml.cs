@@ -13,7 +13,7 @@ using MessageBox = Xceed.Wpf.Toolkit.MessageBox;
 namespace RallaVia
 {
     /// <summary>
-    /// vStartServer.xaml 的互動邏輯
+    /// VStartServer.xaml 的互動邏輯
     /// </summary>
     public partial class VStartServer : Window
     {
